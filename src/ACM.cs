@@ -46,8 +46,8 @@ namespace AudioCodecManager
             return 1;
         }
         /// <summary>
-        /// Keeps only the index, tag and display name. The format field of FormatDetails stays at
-        /// its default value.
+        /// Keeps the index, tag and display name, and copies the format that ACM wrote at pafd.pwfx
+        /// for this call.
         /// </summary>
         private static int FormatEnumCallback(IntPtr hadid, ref ACM_Native.ACMFormatDetails pafd,
             GCHandle dwInstance, uint fdwSupport)
@@ -58,7 +58,7 @@ namespace AudioCodecManager
             fd.Index = pafd.dwFormatIndex;
             fd.Tag = pafd.dwFormatTag;
             fd.Name = pafd.szFormat;
-
+            fd.format = (ACM_Native.WaveFormatEx)Marshal.PtrToStructure(pafd.pwfx, typeof(ACM_Native.WaveFormatEx));
 
             list.Add(fd);
 
