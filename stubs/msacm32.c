@@ -12,6 +12,7 @@
 
 #define NOERROR 0
 #define INVALHANDLE 5
+#define NOMEM 7
 #define NOTSUPPORTED 8
 #define INVALPARAM 11
 #define NOTPOSSIBLE 512
@@ -394,7 +395,7 @@ int acmStreamOpen(void **phas, void *had, WAVEFORMATEX *pwfxSrc, WAVEFORMATEX *p
         return NOTPOSSIBLE;
     stream = malloc(sizeof(STREAM));
     if (stream == NULL)
-        return 7;
+        return NOMEM;
     stream->src = *pwfxSrc;
     stream->dst = *pwfxDst;
     *phas = stream;

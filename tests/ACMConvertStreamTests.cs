@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AudioCodecManager;
 using Xunit;
 
 namespace AudioCodecManager.Tests

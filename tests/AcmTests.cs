@@ -1,5 +1,4 @@
 using System.Linq;
-using AudioCodecManager;
 using Xunit;
 
 namespace AudioCodecManager.Tests
