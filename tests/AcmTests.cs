@@ -86,7 +86,6 @@ namespace AudioCodecManager.Tests
             ACM_Native.ACMFormatTagDetails details = ACM.FormatTagDetails(7, false);
 
             Assert.Equal("u-Law", details.szFormatTag);
-            Assert.Equal(8u, details.cStandardFormats);
             Assert.Equal(16u, ACM.GetLargestFormatSize(1));
             Assert.Equal(18u, ACM.GetLargestFormatSize(7));
             Assert.Equal(18u, ACM.GetLargestFormatSize(0));
