@@ -68,16 +68,21 @@ namespace AudioCodecManager
 
         /// <summary>
         /// The GCHandle keeps the list reachable while native code holds only the handle. It is
-        /// freed once enumeration has returned.
+        /// freed once enumeration has returned or thrown.
         /// </summary>
         public static ACM_Native.ACMDriverDetails[] GetDriversList()
         {
             List<ACM_Native.ACMDriverDetails> list = new List<ACM_Native.ACMDriverDetails>();
             GCHandle handle = GCHandle.Alloc(list);
-            ACMErrorException.ThrowIfError("acmDriverEnum",
-                ACM_Native.acmDriverEnum(DriverEnumCallback, handle, 0));
-
-            handle.Free();
+            try
+            {
+                ACMErrorException.ThrowIfError("acmDriverEnum",
+                    ACM_Native.acmDriverEnum(DriverEnumCallback, handle, 0));
+            }
+            finally
+            {
+                handle.Free();
+            }
             return list.ToArray();
         }
         /// <summary>
@@ -93,16 +98,21 @@ namespace AudioCodecManager
             List<ACM_Native.ACMFormatTagDetails> list = new List<ACM_Native.ACMFormatTagDetails>();
             GCHandle handle = GCHandle.Alloc(list);
 
-            ACMErrorException.ThrowIfError(
-                "acmFormatTagEnum",
-                ACM_Native.acmFormatTagEnum(
-                IntPtr.Zero,
-                ref tagDetails,
-                FormatTagEnumCallback,
-                handle,
-                0));
-
-            handle.Free();
+            try
+            {
+                ACMErrorException.ThrowIfError(
+                    "acmFormatTagEnum",
+                    ACM_Native.acmFormatTagEnum(
+                    IntPtr.Zero,
+                    ref tagDetails,
+                    FormatTagEnumCallback,
+                    handle,
+                    0));
+            }
+            finally
+            {
+                handle.Free();
+            }
 
 
             return list.ToArray();
@@ -119,39 +129,45 @@ namespace AudioCodecManager
             ACM_Native.ACMFormatDetails formatDetails = new ACM_Native.ACMFormatDetails();
             ACM_Native.WaveFormatEx waveFormat = new ACM_Native.WaveFormatEx();
 
-            // The buffer spans the whole WaveFormatEx, including its 300-byte extra area, because
-            // the enumeration writes each format into it.
+            // The buffer spans the whole WaveFormatEx, including its 300-byte extra area, or the
+            // tag's largest format where that is larger, because the enumeration writes each
+            // format into it.
             IntPtr waveFormatPtr = Marshal.AllocHGlobal(
-                Marshal.SizeOf(typeof(ACM_Native.WaveFormatEx)));
+                Math.Max((int)size, Marshal.SizeOf(typeof(ACM_Native.WaveFormatEx))));
             waveFormat.wFormatTag = (Int16)tagId;
             Marshal.StructureToPtr(waveFormat, waveFormatPtr, false);
 
             formatDetails.cbStruct = (uint)Marshal.SizeOf(formatDetails);
             formatDetails.dwFormatTag = tagId;
-            formatDetails.cbwfx = GetLargestFormatSize(0);
+            formatDetails.cbwfx = size;
             formatDetails.pwfx = waveFormatPtr;
 
             List<FormatDetails> list = new List<FormatDetails>();
             GCHandle handle = GCHandle.Alloc(list);
 
 
-            ACMErrorException.ThrowIfError(
-                "acmFormatEnum",
-                ACM_Native.acmFormatEnum(
-                    IntPtr.Zero,
-                    ref formatDetails,
-                    FormatEnumCallback,
-                    handle,
-                    ACM_Native.FormatEnumFlags.ACM_FORMATENUMF_WFORMATTAG));
+            try
+            {
+                ACMErrorException.ThrowIfError(
+                    "acmFormatEnum",
+                    ACM_Native.acmFormatEnum(
+                        IntPtr.Zero,
+                        ref formatDetails,
+                        FormatEnumCallback,
+                        handle,
+                        ACM_Native.FormatEnumFlags.ACM_FORMATENUMF_WFORMATTAG));
+            }
+            finally
+            {
+                // Freed only after acmFormatEnum returns or throws, since ACM writes into this
+                // buffer throughout the call.
+                Marshal.FreeHGlobal(waveFormatPtr);
+                GC.KeepAlive(waveFormatPtr);
+                GC.KeepAlive(waveFormat);
+                GC.KeepAlive(formatDetails);
 
-            // Freed only after acmFormatEnum returns, since ACM writes into this buffer throughout
-            // the call.
-            Marshal.FreeHGlobal(waveFormatPtr);
-            GC.KeepAlive(waveFormatPtr);
-            GC.KeepAlive(waveFormat);
-            GC.KeepAlive(formatDetails);
-
-            handle.Free();
+                handle.Free();
+            }
 
 
             return list.ToArray();
@@ -171,7 +187,8 @@ namespace AudioCodecManager
         /// <summary>
         /// Asks ACM for a destination format with the given tag that srcFormat can convert to. Only
         /// the tag is fixed; the driver picks the channels, rate and bit depth. The largest format
-        /// size for that tag bounds what ACM may write into dstFormat.
+        /// size for that tag, but never more than dstFormat holds, bounds what ACM may write into
+        /// dstFormat.
         /// </summary>
         public static ACM_Native.WaveFormatEx FormatSuggest(
             ACM_Native.WaveFormatEx srcFormat, UInt16 dstFormatTag)
@@ -180,6 +197,7 @@ namespace AudioCodecManager
             dstFormat.wFormatTag = (Int16)dstFormatTag;
             uint srcSize = GetLargestFormatSize(dstFormatTag);
 
+            srcSize = Math.Min(srcSize, (uint)Marshal.SizeOf(dstFormat));
             ACMErrorException.ThrowIfError("acmFormatSuggest",
                 ACM_Native.acmFormatSuggest(IntPtr.Zero, ref srcFormat, ref dstFormat, (int)srcSize,
                 ACM_Native.FormatSuggestFlags.ACM_FORMATSUGGESTF_WFORMATTAG));
@@ -200,7 +218,8 @@ namespace AudioCodecManager
             ACM_Native.FormatTagDetailsEnum detailFlags;
             detailFlags = (largestSize) ? ACM_Native.FormatTagDetailsEnum.ACM_FORMATTAGDETAILSF_LARGESTSIZE
                                         : ACM_Native.FormatTagDetailsEnum.ACM_FORMATTAGDETAILSF_FORMATTAG;
-            ACM_Native.acmFormatTagDetails(IntPtr.Zero, ref wftDetails, detailFlags);
+            ACMErrorException.ThrowIfError("acmFormatTagDetails",
+                ACM_Native.acmFormatTagDetails(IntPtr.Zero, ref wftDetails, detailFlags));
             return wftDetails;
         }
         /// <summary>

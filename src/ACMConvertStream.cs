@@ -90,9 +90,10 @@ namespace AudioCodecManager
         private uint GetDestStreamSize(uint srcSize)
         {
             uint dstSize = 0;
-            ACM_Native.acmStreamSize(
-                handle, srcSize, ref dstSize,
-                ACM_Native.StreamSizeFlags.ACM_STREAMSIZEF_SOURCE);
+            ACMErrorException.ThrowIfError("acmStreamSize",
+                ACM_Native.acmStreamSize(
+                    handle, srcSize, ref dstSize,
+                    ACM_Native.StreamSizeFlags.ACM_STREAMSIZEF_SOURCE));
 
             return dstSize;
         }
@@ -118,11 +119,15 @@ namespace AudioCodecManager
         {
             GC.SuppressFinalize(this);
 
+            if (isDisposed)
+                return;
+
             if (header != null)
                 header.Dispose();
 
             ACMErrorException.ThrowIfError("acmStreamClose",
                 ACM_Native.acmStreamClose(handle, 0));
+            isDisposed = true;
         }
     }
 }

@@ -46,7 +46,7 @@ namespace AudioCodecManager
         {
             lock(this)
             {
-                header.cbStruct = 84;
+                header.cbStruct = (uint)Marshal.SizeOf(header);
                 header.fdwStatus = 0;
                 // The header is prepared with the full buffer lengths. ConvertData narrows
                 // cbSrcLength on each call.
@@ -124,9 +124,8 @@ namespace AudioCodecManager
                 catch(Exception)
                 {
                     fail++;
+                    throw;
                 }
-
-                return null;
             }
         }
 

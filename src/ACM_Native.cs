@@ -256,7 +256,7 @@ namespace AudioCodecManager
             public uint fdwSupport;
             public uint cFormatTags;
             public uint cFilterTags;
-            public uint hicon;
+            public IntPtr hicon;
 
             [MarshalAs(UnmanagedType.ByValTStr, 
                 SizeConst = ACMDRIVERDETAILS_SHORTNAME_CHARS)]
@@ -355,7 +355,7 @@ namespace AudioCodecManager
             public uint dwFilterTag;
             public uint fdwFilter;
             public b dwReserved;
-            [StructLayout(LayoutKind.Sequential, Size = 16)]
+            [StructLayout(LayoutKind.Sequential, Size = 20)]
             [UnsafeValueType()]
             public struct b
             {
@@ -457,7 +457,7 @@ namespace AudioCodecManager
 
         public ACM_Native.ACMErrorEnum Error = new ACM_Native.ACMErrorEnum();
 
-        public ACMErrorException(string msg, int errorCode)
+        public ACMErrorException(string msg, int errorCode) : base(msg)
         {
             Message = msg;
 

@@ -1,9 +1,9 @@
 /*
  * Stand-in for Windows' msacm32.dll (the Audio Compression Manager), for machines that lack it.
- * It exports the 13 functions that src/ACM_Native.cs imports, with its structs laid out as the C#
- * declarations there (pack 1, 64-bit pointers). Two drivers live in it: "PCM", a converter between
- * 8 and 16 bit and mono and stereo PCM, and "G.711", a codec between 16-bit PCM and u-law. Every
- * answer is computed from these tables and the caller's input; nothing mutable is shared.
+ * It exports the 13 functions that src/ACM_Native.cs imports, with its structs laid out as on 64-bit
+ * Windows (pack 1, pointer-sized handles). Two drivers live in it: "PCM", a converter between 8 and
+ * 16 bit and mono and stereo PCM, and "G.711", a codec between 16-bit PCM and u-law. Every answer
+ * is computed from these tables and the caller's input; nothing mutable is shared.
  */
 #include <stdint.h>
 #include <stdlib.h>
@@ -51,7 +51,7 @@ typedef struct
     uint32_t fdwSupport;
     uint32_t cFormatTags;
     uint32_t cFilterTags;
-    uint32_t hicon;
+    void *hicon;
     char szShortName[32];
     char szLongName[128];
     char szCopyright[80];
@@ -81,7 +81,7 @@ typedef struct
     char szFormat[128];
 } ACMFORMATDETAILS;
 
-/* The prepared addresses and lengths are kept in the reserved words. */
+/* The prepared addresses and lengths are kept in the driver's 15 reserved words. */
 typedef struct
 {
     uint32_t cbStruct;
@@ -99,7 +99,7 @@ typedef struct
     uint8_t *preparedDst;
     uint32_t preparedSrcLength;
     uint32_t preparedDstLength;
-    int32_t reserved[4];
+    int32_t reserved[9];
 } ACMSTREAMHEADER;
 #pragma pack(pop)
 
@@ -429,7 +429,7 @@ int acmStreamPrepareHeader(void *has, ACMSTREAMHEADER *pash, uint32_t fdwPrepare
     (void)fdwPrepare;
     if (has == NULL)
         return INVALHANDLE;
-    if (pash->cbStruct < 84)
+    if (pash->cbStruct < sizeof(ACMSTREAMHEADER))
         return INVALPARAM;
     pash->preparedSrc = pash->pbSrc;
     pash->preparedSrcLength = pash->cbSrcLength;

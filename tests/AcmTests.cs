@@ -65,7 +65,8 @@ namespace AudioCodecManager.Tests
             {
                 Assert.Equal(new byte[] { 0x90 }, stream.ConvertData(new byte[] { 0x00, 0x10 }));
             }
-            Assert.Empty(ACM.GetFormatList(85));
+            ACMErrorException e = Assert.Throws<ACMErrorException>(() => ACM.GetFormatList(85));
+            Assert.Equal("acmFormatTagDetails: ACMERR_NOTPOSSIBLE", e.ToString());
         }
 
         [Fact]
@@ -103,7 +104,7 @@ namespace AudioCodecManager.Tests
             Assert.Equal(2, suggested.nBlockAlign);
             Assert.Equal(44100, suggested.nAvgBytesPerSec);
 
-            ACMErrorException e = Assert.Throws<ACMErrorException>(() => ACM.FormatSuggest(Pcm(22050, 16, 2), 85));
+            ACMErrorException e = Assert.Throws<ACMErrorException>(() => ACM.FormatSuggest(Pcm(22050, 8, 2), 7));
             Assert.Equal("acmFormatSuggest: ACMERR_NOTPOSSIBLE", e.ToString());
         }
 
