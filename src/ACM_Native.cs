@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace AudioCodecManager
@@ -354,10 +353,9 @@ namespace AudioCodecManager
             public uint cbStruct;
             public uint dwFilterTag;
             public uint fdwFilter;
-            public b dwReserved;
+            public ReservedBuffer dwReserved;
             [StructLayout(LayoutKind.Sequential, Size = 20)]
-            [UnsafeValueType()]
-            public struct b
+            public struct ReservedBuffer
             {
                 public uint FixedElementField;
             }
@@ -377,10 +375,9 @@ namespace AudioCodecManager
             public Int16 nBlockAlign;
             public Int16 wBitsPerSample;
             public Int16 cbSize;
-            public a xData;
+            public ExtraDataBuffer xData;
             [StructLayout(LayoutKind.Sequential, Size = MaxFormatSizeSupport)]
-            [UnsafeValueType()]
-            public struct a
+            public struct ExtraDataBuffer
             {
                 public byte FixedElementField;
             }
