@@ -195,11 +195,11 @@ namespace AudioCodecManager
         {
             ACM_Native.WaveFormatEx dstFormat = new ACM_Native.WaveFormatEx();
             dstFormat.wFormatTag = (Int16)dstFormatTag;
-            uint srcSize = GetLargestFormatSize(dstFormatTag);
+            uint maxDstSize = GetLargestFormatSize(dstFormatTag);
 
-            srcSize = Math.Min(srcSize, (uint)Marshal.SizeOf(dstFormat));
+            maxDstSize = Math.Min(maxDstSize, (uint)Marshal.SizeOf(dstFormat));
             ACMErrorException.ThrowIfError("acmFormatSuggest",
-                ACM_Native.acmFormatSuggest(IntPtr.Zero, ref srcFormat, ref dstFormat, (int)srcSize,
+                ACM_Native.acmFormatSuggest(IntPtr.Zero, ref srcFormat, ref dstFormat, (int)maxDstSize,
                 ACM_Native.FormatSuggestFlags.ACM_FORMATSUGGESTF_WFORMATTAG));
 
 
