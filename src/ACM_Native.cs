@@ -395,31 +395,31 @@ namespace AudioCodecManager
         [DllImport("msacm32.dll")]
         public static extern int acmDriverEnum(ACMDriverEnumCallback callback, GCHandle instance,
             EnumDriverFlag flags);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmDriverDetails(IntPtr hadid, ref ACMDriverDetails details,
             uint fdwDetails);
 
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmFormatTagEnum(IntPtr had, ref ACMFormatTagDetails formatTagDetails,
             ACMFormatTagEnumCallback callback, GCHandle dwInstance, uint fdwEnum);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmFormatTagDetails(IntPtr had, 
             ref ACMFormatTagDetails formatTagDetails, FormatTagDetailsEnum flags);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmFormatEnum(IntPtr had, ref ACMFormatDetails formatDetails,
             ACMFormatEnumCallback callback, GCHandle dwInstance, FormatEnumFlags flags);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmMetrics(IntPtr hao, 
             ACMMetricEnum metric, ref int value);
 
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamOpen(ref IntPtr handle, IntPtr had, 
             ref WaveFormatEx src, ref WaveFormatEx dst,
             IntPtr filter, IntPtr callback, 
             GCHandle dwInstance, StreamOpenFlags flags);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamClose(IntPtr handle, uint fdwClose);
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmFormatSuggest(IntPtr had, 
             ref WaveFormatEx src,
             ref WaveFormatEx dst, int maxDstSize, 
@@ -427,19 +427,19 @@ namespace AudioCodecManager
         /// <summary>
         /// outSize receives the byte count for the other side of the conversion.
         /// </summary>
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamSize(IntPtr streamHandle,
             uint dataLen, ref uint outSize, StreamSizeFlags flags);
 
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamPrepareHeader(IntPtr streamHandle,
             ref ACMStreamHeader header, uint fdwPrepare);
 
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamUnprepareHeader(IntPtr streamHandle, 
             ref ACMStreamHeader header, uint fdwPrepare);
 
-        [DllImport("Msacm32.dll")]
+        [DllImport("msacm32.dll")]
         public static extern int acmStreamConvert(IntPtr streamHandle,
             ref ACMStreamHeader header, ACMStreamConvertFlags flags);
     }
